@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.Json;
 using Xunit;
 
@@ -10,24 +9,22 @@ using Xunit;
 sealed class Engine : IDisposable
 {
     public const string Bank = "/usr/share/sounds/sf2/TimGM6mb.sf2";
-    static readonly string Exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../src/bin/Debug/net48/PianoEngine.exe"));
-    public readonly Process Process;
-    readonly BinaryReader output;
+    static readonly string Exe = Path.Combine(AppContext.BaseDirectory, "../../../../src/bin/Debug/net48/PianoEngine.exe");
+    readonly Process process;
 
     public Engine(params string[] args)
     {
         var info = new ProcessStartInfo("mono") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        info.ArgumentList.Add(Exe);
-        foreach (var a in args) info.ArgumentList.Add(a);
-        Process = Process.Start(info)!;
-        output = new BinaryReader(Process.StandardOutput.BaseStream);
+        foreach (var a in args.Prepend(Exe)) info.ArgumentList.Add(a);
+        process = Process.Start(info)!;
     }
-    public Engine() : this(Bank) { Json(Read()); }
+    public Engine() : this(Bank) { Read(); }
 
-    public byte[] Read() => output.ReadBytes(output.ReadInt32());
-    public static JsonElement Json(byte[] reply) => JsonDocument.Parse(reply).RootElement;
-    public void Write(string line) { Process.StandardInput.WriteLine(line); Process.StandardInput.Flush(); }
-    public JsonElement Ask(string line) { Write(line); return Json(Read()); }
+    public byte[] Read() { var o = new BinaryReader(process.StandardOutput.BaseStream); return o.ReadBytes(o.ReadInt32()); }
+    public JsonElement Hello() => JsonDocument.Parse(Read()).RootElement;
+    public void Write(string line) { process.StandardInput.WriteLine(line); process.StandardInput.Flush(); }
+    public bool Ok(string line) { Write(line); return JsonDocument.Parse(Read()).RootElement.GetProperty("ok").GetBoolean(); }
+    public int Stat(string key) { Write("{\"op\":\"stats\"}"); return JsonDocument.Parse(Read()).RootElement.GetProperty(key).GetInt32(); }
     public float[] Render(int frames)
     {
         Write("{\"op\":\"render\",\"frames\":" + frames + "}");
@@ -36,55 +33,48 @@ sealed class Engine : IDisposable
         Buffer.BlockCopy(bytes, 0, samples, 0, bytes.Length);
         return samples;
     }
-    public static double Peak(float[] s, int from = 0, int to = int.MaxValue) => s.Skip(from).Take(to - from).Select(x => (double)Math.Abs(x)).DefaultIfEmpty().Max();
-    public int End(out string error)
-    {
-        error = Process.StandardError.ReadToEnd();
-        Process.WaitForExit();
-        return Process.ExitCode;
-    }
-    public void Dispose() { if (!Process.HasExited) Process.Kill(); Process.Dispose(); }
+    public static double Peak(float[] s, int from = 0, int to = int.MaxValue) => s.Take(to).Skip(from).Select(Math.Abs).DefaultIfEmpty().Max();
+    public int End(out string error) { error = process.StandardError.ReadToEnd(); process.WaitForExit(); return process.ExitCode; }
+    public void Dispose() { if (!process.HasExited) process.Kill(); process.Dispose(); }
 }
 
 public class EngineTests
 {
     [Fact]
-    public void StartRepliesHelloWithTheSampleRate()
+    public void StartRepliesHelloAndABadBankEndsWithOne()
     {
         using (var e = new Engine(Engine.Bank))
         {
-            var hello = Engine.Json(e.Read());
+            var hello = e.Hello();
             Assert.True(hello.GetProperty("ok").GetBoolean());
             Assert.Equal("Grand Piano 26", hello.GetProperty("preset").GetString());
             Assert.Equal(48000, hello.GetProperty("sampleRate").GetInt32());
         }
-        using (var e = new Engine(Engine.Bank, "44100")) Assert.Equal(44100, Engine.Json(e.Read()).GetProperty("sampleRate").GetInt32());
+        using (var e = new Engine(Engine.Bank, "44100")) Assert.Equal(44100, e.Hello().GetProperty("sampleRate").GetInt32());
+        using (var e = new Engine("/nonexistent/bank.sf2"))
+        {
+            Assert.Equal(1, e.End(out var error));
+            Assert.Contains("Impossible de charger Grand Piano 26.", error);
+        }
     }
 
     [Fact]
-    public void MissingBankEndsWithCodeOne()
-    {
-        using var e = new Engine("/nonexistent/bank.sf2");
-        Assert.Equal(1, e.End(out var error));
-        Assert.Contains("Impossible de charger Grand Piano 26.", error);
-    }
-
-    [Fact]
-    public void ResetSchedulesEventsThatRenderPlays()
+    public void RenderPlaysTheScheduleUpToTheBlockEnd()
     {
         using var e = new Engine();
         // The event at 600 comes late, after 700: it sounds at 700 and the block keeps its length.
-        Assert.True(e.Ask("{\"op\":\"reset\",\"events\":[[500,1,0,60,100],[700,0,0,60,0],[600,1,0,62,100],[1000,1,0,64,100]]}").GetProperty("ok").GetBoolean());
+        Assert.True(e.Ok("{\"op\":\"reset\",\"events\":[[500,1,0,60,100],[700,0,0,60,0],[600,1,0,62,100],[1000,1,0,64,100]]}"));
         var block = e.Render(1000);
         Assert.Equal(2000, block.Length);
-        Assert.True(Engine.Peak(block, 0, 1000) < 1e-4);
-        Assert.True(Engine.Peak(block, 1000) > 0.01);
-        var stats = e.Ask("{\"op\":\"stats\"}");
-        Assert.Equal(3, stats.GetProperty("index").GetInt32());
-        Assert.Equal(1000, stats.GetProperty("frame").GetInt64());
-        Assert.Equal(4, stats.GetProperty("scheduled").GetInt32());
+        Assert.True(Engine.Peak(block, 0, 1000) < 1e-4 && Engine.Peak(block, 1800) > 0.01);
+        Assert.Equal(3, e.Stat("index"));
+        Assert.Equal(1000, e.Stat("frame"));
+        Assert.Equal(4, e.Stat("scheduled"));
         e.Render(1);
-        Assert.Equal(4, e.Ask("{\"op\":\"stats\"}").GetProperty("index").GetInt32());
+        Assert.Equal(4, e.Stat("index"));
+        // A reset without events clears the schedule.
+        Assert.True(e.Ok("{\"op\":\"reset\"}"));
+        Assert.Equal(0, e.Stat("frame") + e.Stat("index") + e.Stat("scheduled"));
     }
 
     [Fact]
@@ -95,27 +85,14 @@ public class EngineTests
         Assert.Equal(16384 * 2, e.Render(99999).Length);
     }
 
-    [Fact]
-    public void ResetWithoutEventsClearsTheSchedule()
-    {
-        using var e = new Engine();
-        e.Ask("{\"op\":\"reset\",\"events\":[[0,1,0,60,100]]}");
-        e.Render(512);
-        e.Ask("{\"op\":\"reset\"}");
-        var stats = e.Ask("{\"op\":\"stats\"}");
-        Assert.Equal(0, stats.GetProperty("frame").GetInt64());
-        Assert.Equal(0, stats.GetProperty("index").GetInt32());
-        Assert.Equal(0, stats.GetProperty("scheduled").GetInt32());
-    }
-
-    // Peak of the note's sound one second after its release, with the sustain pedal at the given value.
+    // Peak of a note's sound one second after its release, with the sustain pedal at the given value.
     static double AfterRelease(Engine e, int pedal)
     {
-        e.Ask("{\"op\":\"reset\"}");
-        e.Ask("{\"op\":\"pedal\",\"channel\":0,\"value\":" + pedal + "}");
-        e.Ask("{\"op\":\"on\",\"channel\":0,\"note\":60,\"velocity\":100}");
+        e.Ok("{\"op\":\"reset\"}");
+        e.Ok("{\"op\":\"pedal\",\"channel\":0,\"value\":" + pedal + "}");
+        e.Ok("{\"op\":\"on\",\"channel\":0,\"note\":60,\"velocity\":100}");
         e.Render(4800);
-        e.Ask("{\"op\":\"off\",\"channel\":0,\"note\":60}");
+        e.Ok("{\"op\":\"off\",\"channel\":0,\"note\":60}");
         e.Render(16384); e.Render(16384); e.Render(16384);
         return Engine.Peak(e.Render(4800));
     }
@@ -124,23 +101,21 @@ public class EngineTests
     public void LiveNotesSoundAndThePedalHoldsThem()
     {
         using var e = new Engine();
-        Assert.Equal(0, e.Ask("{\"op\":\"stats\"}").GetProperty("voices").GetInt32());
-        e.Ask("{\"op\":\"on\",\"channel\":0,\"note\":60,\"velocity\":100}");
-        Assert.True(e.Ask("{\"op\":\"stats\"}").GetProperty("voices").GetInt32() > 0);
+        Assert.Equal(0, e.Stat("voices"));
+        Assert.True(e.Ok("{\"op\":\"on\",\"channel\":0,\"note\":60,\"velocity\":100}"));
+        Assert.True(e.Stat("voices") > 0);
         double held = AfterRelease(e, 127), free = AfterRelease(e, 0);
-        Assert.True(held > 0.05, $"held {held}");
-        Assert.True(free < held / 4, $"free {free}, held {held}");
+        Assert.True(held > 0.05 && free < held / 4, $"held {held}, free {free}");
     }
 
     [Fact]
     public void RoomRaisesTheReverbTail()
     {
         using var e = new Engine();
-        e.Ask("{\"op\":\"room\",\"amount\":0}");
+        Assert.True(e.Ok("{\"op\":\"room\",\"amount\":0}"));
         double dry = AfterRelease(e, 0);
-        e.Ask("{\"op\":\"room\",\"amount\":1}");
-        double wet = AfterRelease(e, 0);
-        Assert.True(wet > dry * 10, $"dry {dry}, wet {wet}");
+        e.Ok("{\"op\":\"room\",\"amount\":1}");
+        Assert.True(AfterRelease(e, 0) > dry * 10);
     }
 
     [Fact]
