@@ -21,10 +21,10 @@ sealed class Engine : IDisposable
     public Engine() : this(Bank) { Read(); }
 
     public byte[] Read() { var o = new BinaryReader(process.StandardOutput.BaseStream); return o.ReadBytes(o.ReadInt32()); }
-    public JsonElement Hello() => JsonDocument.Parse(Read()).RootElement;
+    public JsonElement Reply() => JsonDocument.Parse(Read()).RootElement;
     public void Write(string line) { process.StandardInput.WriteLine(line); process.StandardInput.Flush(); }
-    public bool Ok(string line) { Write(line); return JsonDocument.Parse(Read()).RootElement.GetProperty("ok").GetBoolean(); }
-    public int Stat(string key) { Write("{\"op\":\"stats\"}"); return JsonDocument.Parse(Read()).RootElement.GetProperty(key).GetInt32(); }
+    public bool Ok(string line) { Write(line); return Reply().GetProperty("ok").GetBoolean(); }
+    public int Stat(string key) { Write("{\"op\":\"stats\"}"); return Reply().GetProperty(key).GetInt32(); }
     public float[] Render(int frames)
     {
         Write("{\"op\":\"render\",\"frames\":" + frames + "}");
@@ -45,12 +45,12 @@ public class EngineTests
     {
         using (var e = new Engine(Engine.Bank))
         {
-            var hello = e.Hello();
+            var hello = e.Reply();
             Assert.True(hello.GetProperty("ok").GetBoolean());
             Assert.Equal("Grand Piano 26", hello.GetProperty("preset").GetString());
             Assert.Equal(48000, hello.GetProperty("sampleRate").GetInt32());
         }
-        using (var e = new Engine(Engine.Bank, "44100")) Assert.Equal(44100, e.Hello().GetProperty("sampleRate").GetInt32());
+        using (var e = new Engine(Engine.Bank, "44100")) Assert.Equal(44100, e.Reply().GetProperty("sampleRate").GetInt32());
         using (var e = new Engine("/nonexistent/bank.sf2"))
         {
             Assert.Equal(1, e.End(out var error));
