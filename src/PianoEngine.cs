@@ -8,23 +8,23 @@ using System.Web.Script.Serialization;
 
 internal class PianoEngine
 {
-    const string D = "libfluidsynth-3.dll";
-    [DllImport(D, CallingConvention = CallingConvention.Cdecl)] static extern IntPtr new_fluid_settings();
-    [DllImport(D, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_settings_setnum(IntPtr s, string n, double v);
-    [DllImport(D, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_settings_setint(IntPtr s, string n, int v);
-    [DllImport(D, CallingConvention = CallingConvention.Cdecl)] static extern IntPtr new_fluid_synth(IntPtr s);
-    [DllImport(D, CallingConvention = CallingConvention.Cdecl)] static extern void delete_fluid_synth(IntPtr s);
-    [DllImport(D, CallingConvention = CallingConvention.Cdecl)] static extern void delete_fluid_settings(IntPtr s);
-    [DllImport(D, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_sfload(IntPtr s, byte[] p, int reset);
-    [DllImport(D, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_program_select(IntPtr s, int ch, int sf, int bank, int preset);
-    [DllImport(D, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_noteon(IntPtr s, int ch, int key, int vel);
-    [DllImport(D, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_noteoff(IntPtr s, int ch, int key);
-    [DllImport(D, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_cc(IntPtr s, int ch, int cc, int value);
-    [DllImport(D, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_all_sounds_off(IntPtr s, int ch);
-    [DllImport(D, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_system_reset(IntPtr s);
-    [DllImport(D, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_write_float(IntPtr s, int count, IntPtr l, int lo, int li, IntPtr r, int ro, int ri);
-    [DllImport(D, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_set_reverb_group_level(IntPtr s, int group, double level);
-    [DllImport(D, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_get_active_voice_count(IntPtr s);
+    const string FluidSynth = "libfluidsynth-3.dll";
+    [DllImport(FluidSynth, CallingConvention = CallingConvention.Cdecl)] static extern IntPtr new_fluid_settings();
+    [DllImport(FluidSynth, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_settings_setnum(IntPtr s, string n, double v);
+    [DllImport(FluidSynth, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_settings_setint(IntPtr s, string n, int v);
+    [DllImport(FluidSynth, CallingConvention = CallingConvention.Cdecl)] static extern IntPtr new_fluid_synth(IntPtr s);
+    [DllImport(FluidSynth, CallingConvention = CallingConvention.Cdecl)] static extern void delete_fluid_synth(IntPtr s);
+    [DllImport(FluidSynth, CallingConvention = CallingConvention.Cdecl)] static extern void delete_fluid_settings(IntPtr s);
+    [DllImport(FluidSynth, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_sfload(IntPtr s, byte[] p, int reset);
+    [DllImport(FluidSynth, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_program_select(IntPtr s, int ch, int sf, int bank, int preset);
+    [DllImport(FluidSynth, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_noteon(IntPtr s, int ch, int key, int vel);
+    [DllImport(FluidSynth, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_noteoff(IntPtr s, int ch, int key);
+    [DllImport(FluidSynth, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_cc(IntPtr s, int ch, int cc, int value);
+    [DllImport(FluidSynth, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_all_sounds_off(IntPtr s, int ch);
+    [DllImport(FluidSynth, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_system_reset(IntPtr s);
+    [DllImport(FluidSynth, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_write_float(IntPtr s, int count, IntPtr l, int lo, int li, IntPtr r, int ro, int ri);
+    [DllImport(FluidSynth, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_set_reverb_group_level(IntPtr s, int group, double level);
+    [DllImport(FluidSynth, CallingConvention = CallingConvention.Cdecl)] static extern int fluid_synth_get_active_voice_count(IntPtr s);
     /// <summary>
     /// 128 KiB holds 16384 stereo float frames (16384 × 2 channels × 4 bytes = 131072), which is
     /// the render cap below. Raising that cap requires growing this buffer.
