@@ -112,12 +112,11 @@ internal class PianoEngine
             synth = new_fluid_synth(settings);
             // The sound bank path is passed as null-terminated UTF-8 bytes. A missing args[0]
             // throws, and the process exits with 1.
-            int sf = fluid_synth_sfload(synth, Encoding.UTF8.GetBytes(args[0] + "\0"), 0);
-            if (sf < 0) { throw new Exception("Impossible de charger Grand Piano 26."); }
-            soundfont = sf;
+            soundfont = fluid_synth_sfload(synth, Encoding.UTF8.GetBytes(args[0] + "\0"), 0);
+            if (soundfont < 0) { throw new Exception("Impossible de charger Grand Piano 26."); }
             for (int ch = 0; ch < 32; ch++)
             {
-                fluid_synth_program_select(synth, ch, sf, 0, 0);
+                fluid_synth_program_select(synth, ch, soundfont, 0, 0);
                 // Every channel gets preset 0 of bank 0 and the same reverb send, so scheduled and
                 // live channels sound alike.
                 fluid_synth_cc(synth, ch, 91, 52);
